@@ -121,11 +121,11 @@ namespace Takeover2PersianInstaller
                         if (!string.IsNullOrEmpty(steamPath))
                         {
                             // The registry value can hold forward slashes, so they are normalized
-                            // before Path.Combine builds a Windows path.
-                            steamPath = steamPath.Replace('/', '\\');
-                            candidates.Add(Path.Combine(steamPath, @"steamapps\common\Takeover 2"));
+                            // to this system's separator before Path.Combine builds a path.
+                            steamPath = steamPath.Replace('/', Path.DirectorySeparatorChar);
+                            candidates.Add(Path.Combine(steamPath, @"steamapps/common/Takeover 2"));
 
-                            string libraryVdf = Path.Combine(steamPath, @"steamapps\libraryfolders.vdf");
+                            string libraryVdf = Path.Combine(steamPath, @"steamapps/libraryfolders.vdf");
                             if (File.Exists(libraryVdf))
                             {
                                 string vdfText = File.ReadAllText(libraryVdf);
@@ -136,7 +136,7 @@ namespace Takeover2PersianInstaller
                                 foreach (Match m in matches)
                                 {
                                     string libPath = m.Groups[1].Value.Replace(@"\\", @"\");
-                                    candidates.Add(Path.Combine(libPath, @"steamapps\common\Takeover 2"));
+                                    candidates.Add(Path.Combine(libPath, @"steamapps/common/Takeover 2"));
                                 }
                             }
                         }
@@ -164,8 +164,8 @@ namespace Takeover2PersianInstaller
         {
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return false;
             string exePath = Path.Combine(dir, "Takeover2.exe");
-            string dllPath = Path.Combine(dir, @"Takeover2_Data\Managed\Assembly-CSharp.dll");
-            string tmpPath = Path.Combine(dir, @"Takeover2_Data\Managed\Unity.TextMeshPro.dll");
+            string dllPath = Path.Combine(dir, @"Takeover2_Data/Managed/Assembly-CSharp.dll");
+            string tmpPath = Path.Combine(dir, @"Takeover2_Data/Managed/Unity.TextMeshPro.dll");
             return File.Exists(exePath) && File.Exists(dllPath) && File.Exists(tmpPath);
         }
 
@@ -176,9 +176,9 @@ namespace Takeover2PersianInstaller
         public static bool IsInstalled(string dir)
         {
             if (!IsValidGameFolder(dir)) return false;
-            string modDll = Path.Combine(dir, @"Takeover2_Data\Managed\PersianMod.dll");
-            string txtFile = Path.Combine(dir, @"Takeover2_Data\PersianMod\Persian.txt");
-            string assemblyBackup = Path.Combine(dir, @"Takeover2_Data\Managed\Assembly-CSharp.dll.bak");
+            string modDll = Path.Combine(dir, @"Takeover2_Data/Managed/PersianMod.dll");
+            string txtFile = Path.Combine(dir, @"Takeover2_Data/PersianMod/Persian.txt");
+            string assemblyBackup = Path.Combine(dir, @"Takeover2_Data/Managed/Assembly-CSharp.dll.bak");
             return File.Exists(modDll) && File.Exists(txtFile) && File.Exists(assemblyBackup);
         }
 
@@ -231,8 +231,8 @@ namespace Takeover2PersianInstaller
                 throw new InvalidOperationException("پوشه انتخاب\u200Cشده شامل فایل\u200Cهای بازی Takeover 2 نیست.");
             }
 
-            string managedDir = Path.Combine(gameDir, @"Takeover2_Data\Managed");
-            string modDataDir = Path.Combine(gameDir, @"Takeover2_Data\PersianMod");
+            string managedDir = Path.Combine(gameDir, @"Takeover2_Data/Managed");
+            string modDataDir = Path.Combine(gameDir, @"Takeover2_Data/PersianMod");
 
             log("در حال استخراج فایل\u200Cهای فارسی\u200Cساز و فونت...");
             string modDllTempPath = Path.Combine(managedDir, "PersianMod.dll");
@@ -375,8 +375,8 @@ namespace Takeover2PersianInstaller
                 throw new InvalidOperationException("پوشه انتخاب\u200Cشده شامل فایل\u200Cهای بازی Takeover 2 نیست.");
             }
 
-            string managedDir = Path.Combine(gameDir, @"Takeover2_Data\Managed");
-            string modDataDir = Path.Combine(gameDir, @"Takeover2_Data\PersianMod");
+            string managedDir = Path.Combine(gameDir, @"Takeover2_Data/Managed");
+            string modDataDir = Path.Combine(gameDir, @"Takeover2_Data/PersianMod");
 
             string assemblyMgd = Path.Combine(managedDir, "Assembly-CSharp.dll");
             string assemblyBak = assemblyMgd + ".bak";
