@@ -18,6 +18,7 @@ namespace PersianMod
         // The 32 letters of the Persian alphabet and آ, each with the code of its isolated
         // presentation form; its final, initial and medial forms follow that code in this order.
         private const string Letters = "ابپتثجچحخدذرزژسشصضطظعغفقکگلمنوهیآ";
+        private static readonly char[] LetterChars = Letters.ToCharArray();
         private static readonly int[] IsolatedForms =
         {
             0xFE8D, 0xFE8F, 0xFB56, 0xFE95, 0xFE99, 0xFE9D, 0xFB7A, 0xFEA1, 0xFEA5, 0xFEA9, 0xFEAB,
@@ -64,7 +65,7 @@ namespace PersianMod
         /// </summary>
         public static string ProcessTmpText(TMP_Text text, string value)
         {
-            if (value == null || value.IndexOfAny(Letters.ToCharArray()) < 0) return value;
+            if (value == null || value.IndexOfAny(LetterChars) < 0) return value;
             string[] lines = value.Split('\n');
             for (int i = 0; i < lines.Length; i++)
             {
