@@ -284,12 +284,13 @@ namespace Takeover2PersianInstaller
         private void RunAction(bool install)
         {
             string gameDir = _pathBox.Text.Trim();
-            // All three buttons are locked first because the progress callback calls
-            // Application.DoEvents, which processes queued clicks while the engine is still
-            // working; otherwise a second action could start inside the first.
+            // All three buttons and the path box are locked first because the progress callback
+            // calls Application.DoEvents, which processes queued clicks and keystrokes while the
+            // engine is still working; otherwise a second action could start inside the first.
             _installBtn.Enabled = false;
             _uninstallBtn.Enabled = false;
             _browseBtn.Enabled = false;
+            _pathBox.ReadOnly = true;
             try
             {
                 if (install)
@@ -348,10 +349,11 @@ namespace Takeover2PersianInstaller
             }
             finally
             {
-                // Runs on every path. Browse is re-enabled directly, while install and uninstall
-                // are worked out again by RefreshState, so uninstall becomes available only if the
-                // folder now reports as installed.
+                // Runs on every path. Browse and the path box are unlocked directly, while install
+                // and uninstall are worked out again by RefreshState, so uninstall becomes
+                // available only if the folder now reports as installed.
                 _browseBtn.Enabled = true;
+                _pathBox.ReadOnly = false;
                 RefreshState();
             }
         }

@@ -2,8 +2,8 @@
  * Starts either a window or a silent command-line install or uninstall, and the engine below does
  * the real work: it finds a valid game folder, extracts embedded resources and rewrites two
  * managed libraries with Mono.Cecil. Install extracts the mod library, a text file and a font,
- * then PatchAssemblies backs up each library once and always patches from that backup, so a
- * repeated install does not stack hooks. The patches insert calls to the mod's Bootstrap methods
+ * then PatchAssemblies backs up each library while it is unpatched and always patches from that
+ * backup, so a repeated install does not stack hooks. The patches insert calls to the mod's Bootstrap methods
  * at the start of some game methods and before the final return of another. Uninstall copies the
  * backups back over the patched libraries, then deletes the backups, the mod library and the mod
  * data folder. Mono.Cecil itself is loaded on demand from an embedded resource.
@@ -207,17 +207,29 @@ namespace Takeover2PersianInstaller
         }
 
         /// <summary>
-        /// Copies only when no backup exists yet, so the first backup, which is the unpatched file
-        /// on a first install, is kept across reinstalls and is never replaced by a patched copy.
+        /// Copies when no backup exists yet, or when the live file is no longer patched because the
+        /// game has replaced it since, so the backup is always the game's current unpatched file
+        /// and is never replaced by a patched copy.
         /// </summary>
         private static string EnsureBackup(string path)
         {
             string backupPath = path + ".bak";
-            if (!File.Exists(backupPath))
+            if (!File.Exists(backupPath) || !IsPatched(path))
             {
-                File.Copy(path, backupPath);
+                File.Copy(path, backupPath, true);
             }
             return backupPath;
+        }
+
+        /// <summary>
+        /// Every hook calls into the mod library, so a patched library references it.
+        /// </summary>
+        private static bool IsPatched(string path)
+        {
+            using (ModuleDefinition module = ModuleDefinition.ReadModule(path))
+            {
+                return module.AssemblyReferences.Any(r => r.Name == "PersianMod");
+            }
         }
 
         /// <summary>
@@ -364,8 +376,8 @@ namespace Takeover2PersianInstaller
         }
 
         /// <summary>
-        /// Checks that both backups exist before changing anything. It then overwrites the game
-        /// libraries from the backups and deletes the backups, the mod library and the whole mod
+        /// Checks that both backups exist before changing anything. It then overwrites the patched
+        /// game libraries from the backups and deletes the backups, the mod library and the whole mod
         /// data folder with its contents.
         /// </summary>
         public static void Uninstall(string gameDir, Action<string> log)
@@ -390,8 +402,10 @@ namespace Takeover2PersianInstaller
             }
 
             log("در حال بازگردانی فایل\u200Cهای اصلی بازی...");
-            File.Copy(assemblyBak, assemblyMgd, true);
-            File.Copy(tmproBak, tmproMgd, true);
+            // A library that the game has replaced since the install is no longer patched and is
+            // newer than its backup, so it is kept.
+            if (IsPatched(assemblyMgd)) File.Copy(assemblyBak, assemblyMgd, true);
+            if (IsPatched(tmproMgd)) File.Copy(tmproBak, tmproMgd, true);
             // The backups are deleted only after both copies succeed, so a failing copy throws and
             // leaves them in place for another attempt.
             File.Delete(assemblyBak);

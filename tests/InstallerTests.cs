@@ -98,6 +98,36 @@ namespace Takeover2PersianInstaller.Tests
             Assert.Equal(1, CallsTo(Path.Combine(managed, "Unity.TextMeshPro.dll"), "TMPro.TMP_Text", "set_text", "ProcessTmpText"));
         }
 
+        [Fact]
+        public void ReinstallAndUninstallKeepTheLibraryOfAGameUpdate()
+        {
+            string game = GameFolder.Copy();
+            string library = Path.Combine(game, "Takeover2_Data/Managed/Assembly-CSharp.dll");
+            void UpdateGame(string newType)
+            {
+                using (AssemblyDefinition update = AssemblyDefinition.ReadAssembly(Path.Combine(GameFolder.Built, "Takeover2_Data/Managed/Assembly-CSharp.dll")))
+                {
+                    update.MainModule.Types.Add(new TypeDefinition("", newType, TypeAttributes.Public, update.MainModule.TypeSystem.Object));
+                    update.Write(library);
+                }
+            }
+            bool Holds(string type)
+            {
+                using (AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(library))
+                    return assembly.MainModule.GetType(type) != null;
+            }
+
+            Assert.Equal(0, GameFolder.RunInstaller("--silent-install", game));
+            UpdateGame("FirstUpdate");
+            Assert.Equal(0, GameFolder.RunInstaller("--silent-install", game));
+            Assert.True(Holds("FirstUpdate"));
+            Assert.Equal(1, CallsTo(library, "DialogueLocalizationManager", "Awake", "Init"));
+
+            UpdateGame("SecondUpdate");
+            Assert.Equal(0, GameFolder.RunInstaller("--silent-uninstall", game));
+            Assert.True(Holds("SecondUpdate"));
+        }
+
         static int CallsTo(string library, string type, string method, string callee)
         {
             using (AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(library))
