@@ -3,10 +3,10 @@
  * the real work: it finds a valid game folder, extracts embedded resources and rewrites two
  * managed libraries with Mono.Cecil. Install extracts the mod library, a text file and a font,
  * then PatchAssemblies backs up each library while it is unpatched and always patches from that
- * backup, so a repeated install does not stack hooks. The patches insert calls to the mod's Bootstrap methods
- * at the start of some game methods and before the final return of another. Uninstall copies the
- * backups back over the patched libraries, then deletes the backups, the mod library and the mod
- * data folder. Mono.Cecil itself is loaded on demand from an embedded resource.
+ * backup, so a repeated install does not stack hooks. The patches insert calls to the mod's
+ * Bootstrap methods at the start of some game methods and before the final return of another.
+ * Uninstall copies the backups back over the patched libraries, then deletes the backups, the mod
+ * library and the mod data folder. Mono.Cecil itself is loaded on demand from an embedded resource.
  */
 using System;
 using System.IO;
@@ -377,8 +377,8 @@ namespace Takeover2PersianInstaller
 
         /// <summary>
         /// Checks that both backups exist before changing anything. It then overwrites the patched
-        /// game libraries from the backups and deletes the backups, the mod library and the whole mod
-        /// data folder with its contents.
+        /// game libraries from the backups and deletes the backups, the mod library and the whole
+        /// mod data folder with its contents.
         /// </summary>
         public static void Uninstall(string gameDir, Action<string> log)
         {
