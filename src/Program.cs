@@ -164,9 +164,9 @@ namespace Takeover2PersianInstaller
         {
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return false;
             string exePath = Path.Combine(dir, "Takeover2.exe");
-            string dllPath = Path.Combine(dir, @"Takeover2_Data/Managed/Assembly-CSharp.dll");
-            string tmpPath = Path.Combine(dir, @"Takeover2_Data/Managed/Unity.TextMeshPro.dll");
-            return File.Exists(exePath) && File.Exists(dllPath) && File.Exists(tmpPath);
+            string csharpPath = Path.Combine(dir, @"Takeover2_Data/Managed/Assembly-CSharp.dll");
+            string tmproPath = Path.Combine(dir, @"Takeover2_Data/Managed/Unity.TextMeshPro.dll");
+            return File.Exists(exePath) && File.Exists(csharpPath) && File.Exists(tmproPath);
         }
 
         /// <summary>
@@ -178,8 +178,8 @@ namespace Takeover2PersianInstaller
             if (!IsValidGameFolder(dir)) return false;
             string modDll = Path.Combine(dir, @"Takeover2_Data/Managed/PersianMod.dll");
             string txtFile = Path.Combine(dir, @"Takeover2_Data/PersianMod/Persian.txt");
-            string assemblyBackup = Path.Combine(dir, @"Takeover2_Data/Managed/Assembly-CSharp.dll.bak");
-            return File.Exists(modDll) && File.Exists(txtFile) && File.Exists(assemblyBackup);
+            string csharpBackupPath = Path.Combine(dir, @"Takeover2_Data/Managed/Assembly-CSharp.dll.bak");
+            return File.Exists(modDll) && File.Exists(txtFile) && File.Exists(csharpBackupPath);
         }
 
         /// <summary>
@@ -247,13 +247,13 @@ namespace Takeover2PersianInstaller
             string modDataDir = Path.Combine(gameDir, @"Takeover2_Data/PersianMod");
 
             log("در حال استخراج فایل\u200Cهای فارسی\u200Cساز و فونت...");
-            string modDllTempPath = Path.Combine(managedDir, "PersianMod.dll");
-            ExtractResourceToFile("PersianMod.dll", modDllTempPath);
+            string modDllPath = Path.Combine(managedDir, "PersianMod.dll");
+            ExtractResourceToFile("PersianMod.dll", modDllPath);
             ExtractResourceToFile("Persian.txt", Path.Combine(modDataDir, "Persian.txt"));
             ExtractResourceToFile("Vazirmatn-SemiBold.ttf", Path.Combine(modDataDir, "Vazirmatn-SemiBold.ttf"));
 
             log("در حال تهیه نسخه پشتیبان و پچ فایل\u200Cهای بازی...");
-            PatchAssemblies(managedDir, modDllTempPath);
+            PatchAssemblies(managedDir, modDllPath);
 
             log("نصب فارسی\u200Cساز با موفقیت به پایان رسید!");
         }
@@ -279,8 +279,8 @@ namespace Takeover2PersianInstaller
                 MethodDefinition processTmpMethod = bootstrapType.Methods.First(m => m.Name == "ProcessTmpText");
                 MethodDefinition onParseMethod = bootstrapType.Methods.First(m => m.Name == "OnParseInputText");
 
-                string csharpMgdPath = Path.Combine(managedDir, "Assembly-CSharp.dll");
-                string csharpBackupPath = EnsureBackup(csharpMgdPath);
+                string csharpPath = Path.Combine(managedDir, "Assembly-CSharp.dll");
+                string csharpBackupPath = EnsureBackup(csharpPath);
                 byte[] patchedCSharp;
                 // Reading from the backup leaves the live file closed. The patched bytes are built
                 // in memory and written to disk only after the reader has been disposed.
@@ -327,10 +327,10 @@ namespace Takeover2PersianInstaller
                         patchedCSharp = ms.ToArray();
                     }
                 }
-                File.WriteAllBytes(csharpMgdPath, patchedCSharp);
+                File.WriteAllBytes(csharpPath, patchedCSharp);
 
-                string tmproMgdPath = Path.Combine(managedDir, "Unity.TextMeshPro.dll");
-                string tmproBackupPath = EnsureBackup(tmproMgdPath);
+                string tmproPath = Path.Combine(managedDir, "Unity.TextMeshPro.dll");
+                string tmproBackupPath = EnsureBackup(tmproPath);
                 byte[] patchedTMP;
                 using (AssemblyDefinition tmproAsm = AssemblyDefinition.ReadAssembly(tmproBackupPath, new ReaderParameters { AssemblyResolver = resolver }))
                 {
@@ -371,7 +371,7 @@ namespace Takeover2PersianInstaller
                         patchedTMP = ms.ToArray();
                     }
                 }
-                File.WriteAllBytes(tmproMgdPath, patchedTMP);
+                File.WriteAllBytes(tmproPath, patchedTMP);
             }
         }
 
@@ -390,13 +390,13 @@ namespace Takeover2PersianInstaller
             string managedDir = Path.Combine(gameDir, @"Takeover2_Data/Managed");
             string modDataDir = Path.Combine(gameDir, @"Takeover2_Data/PersianMod");
 
-            string assemblyMgd = Path.Combine(managedDir, "Assembly-CSharp.dll");
-            string assemblyBak = assemblyMgd + ".bak";
+            string csharpPath = Path.Combine(managedDir, "Assembly-CSharp.dll");
+            string csharpBackupPath = csharpPath + ".bak";
 
-            string tmproMgd = Path.Combine(managedDir, "Unity.TextMeshPro.dll");
-            string tmproBak = tmproMgd + ".bak";
+            string tmproPath = Path.Combine(managedDir, "Unity.TextMeshPro.dll");
+            string tmproBackupPath = tmproPath + ".bak";
 
-            if (!File.Exists(assemblyBak) || !File.Exists(tmproBak))
+            if (!File.Exists(csharpBackupPath) || !File.Exists(tmproBackupPath))
             {
                 throw new InvalidOperationException("فایل\u200Cهای پشتیبان (.bak) پیدا نشدند؛ امکان بازگردانی خودکار وجود ندارد.");
             }
@@ -404,12 +404,12 @@ namespace Takeover2PersianInstaller
             log("در حال بازگردانی فایل\u200Cهای اصلی بازی...");
             // A library that the game has replaced since the install is no longer patched and is
             // newer than its backup, so it is kept.
-            if (IsPatched(assemblyMgd)) File.Copy(assemblyBak, assemblyMgd, true);
-            if (IsPatched(tmproMgd)) File.Copy(tmproBak, tmproMgd, true);
+            if (IsPatched(csharpPath)) File.Copy(csharpBackupPath, csharpPath, true);
+            if (IsPatched(tmproPath)) File.Copy(tmproBackupPath, tmproPath, true);
             // The backups are deleted only after both copies succeed, so a failing copy throws and
             // leaves them in place for another attempt.
-            File.Delete(assemblyBak);
-            File.Delete(tmproBak);
+            File.Delete(csharpBackupPath);
+            File.Delete(tmproBackupPath);
 
             string modDll = Path.Combine(managedDir, "PersianMod.dll");
             if (File.Exists(modDll))
