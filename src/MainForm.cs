@@ -64,7 +64,7 @@ namespace Takeover2PersianInstaller
                 Location = new Point(16, 8),
                 Size = new Size(490, 28)
             };
-            var author = new Label
+            var notice = new Label
             {
                 Text = "نسخه بازی: 1.0 (PC / Steam) | توجه: ترجمه دارای الفاظ رکیک خیابانی است",
                 Font = new Font("Tahoma", 8.5f),
@@ -75,7 +75,7 @@ namespace Takeover2PersianInstaller
                 Size = new Size(490, 20)
             };
             header.Controls.Add(title);
-            header.Controls.Add(author);
+            header.Controls.Add(notice);
             Controls.Add(header);
 
             var pathLabel = new Label
